@@ -1,0 +1,49 @@
+using BloodborneLauncher.Core;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BloodborneLauncher.Tests;
+
+/// <summary>
+/// A temporary folder per test with a copy of the stand-in engine in it, set as the launcher's
+/// engine folder, and a config folder of its own (the launcher's paths are static).
+/// </summary>
+public sealed class Sandbox : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("bbl-").FullName;
+    public string Port => Path.Combine(Root, "port");
+    public LauncherSettings Settings { get; }
+
+    public Sandbox(bool engine = true)
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
+        if (engine) Copy(Path.Combine(Repo, "stubs", "engine"), Port);
+        Paths.PortDir = engine ? Port : "";
+        Settings = new LauncherSettings(Paths.ConfigFile);
+    }
+
+    /// <summary>The checkout this test was built from.</summary>
+    public static string Repo
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir!.FullName, "src", "BloodborneLauncher.csproj"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+    }
+
+    public static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+    }
+
+    public void Dispose()
+    {
+        Paths.PortDir = "";
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
