@@ -23,16 +23,10 @@ public sealed class Sandbox : IDisposable
         Settings = new LauncherSettings(Paths.ConfigFile);
     }
 
-    /// <summary>The checkout this test was built from.</summary>
-    public static string Repo
-    {
-        get
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir!.FullName, "src", "BloodborneLauncher.csproj"))) dir = dir.Parent;
-            return dir.FullName;
-        }
-    }
+    /// <summary>The checkout this test was built from (wherever its build output went).</summary>
+    public static string Repo => Path.GetDirectoryName(Here())!;
+
+    private static string Here([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetDirectoryName(file)!;
 
     public static void Copy(string from, string to)
     {
