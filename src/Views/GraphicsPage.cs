@@ -126,7 +126,7 @@ public sealed class GraphicsPage : LauncherPage
     public GraphicsPage() : base("Graphics", "Stored in bbport.ini; the upscaler can also be changed in game (Insert or L3 + R3).")
     {
         Add(Card(SymbolRegular.WindowWrench20, "Best settings for this PC", Hardware.Detect().Summary,
-            SmallButton("Recommend…", SymbolRegular.Brightness16, (_, _) => MainWindow.Instance.OfferBestSettings()), out _));
+            SmallButton("Recommend…", SymbolRegular.Brightness16, (_, _) => MainWindow.Instance.OfferBestSettings(firstRun: false)), out _));
 
         Group("Upscaler");
         var fsr411Found = Fsr4VkFound() || Directory.Exists(Fsr411Dir());

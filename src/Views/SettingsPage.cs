@@ -501,7 +501,7 @@ public sealed class SettingsPage : LauncherPage
         Ws.Log(failed == 0
             ? "Shader cache cleared: the next start compiles the shaders again."
             : $"Shader cache: {failed} entries could not be removed ({dir}).",
-            failed == 0 ? LogLevel.Good : LogLevel.Warning);
+            failed == 0 ? LogLevel.Good : LogLevel.Warn);
     }
 
     // -- Import and export ------------------------------------------------------------
