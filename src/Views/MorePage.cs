@@ -166,17 +166,11 @@ public sealed class ModsPage : LauncherPage
 }
 
 /// <summary>
-/// More: mods and patches, cheats where supported, and the log, as tabs.
+/// A page whose sections are other pages, shown one at a time under a strip of tabs.
 /// </summary>
-public sealed class MorePage : LauncherPage
+public abstract class SectionsPage : LauncherPage
 {
-    static readonly (string Key, string Title, Type Page)[] Sections = new (string Key, string Title, Type Page)[]
-    {
-        ("mods", "Mods", typeof(ModsPage)),
-        ("cheats", "Cheats", typeof(CheatsPage)),
-        ("output", "Log", typeof(OutputPage)),
-    }.Where(s => s.Key != "cheats" || CheatsPage.Supported).ToArray();
-
+    readonly (string Key, string Title, Type Page)[] Sections;
     readonly Dictionary<Type, LauncherPage> _pages = [];
     readonly Frame _frame = new() { NavigationUIVisibility = NavigationUIVisibility.Hidden, Focusable = false };
     readonly Segmented _tabs;
@@ -186,9 +180,10 @@ public sealed class MorePage : LauncherPage
     /// </summary>
     int _current = -1;
 
-    public MorePage()
-        : base("More", "")
+    protected SectionsPage(string title, (string Key, string Title, Type Page)[] sections)
+        : base(title, "")
     {
+        Sections = sections;
         _tabs = new Segmented([.. Sections.Select(s => new Choice(s.Title, s.Key))], null)
         {
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -240,6 +235,21 @@ public sealed class MorePage : LauncherPage
         if (_current >= 0 && _pages.TryGetValue(Sections[_current].Page, out var page))
             page.OnShown();
     }
+}
+
+/// <summary>
+/// More: mods and patches, cheats where supported, and the log, as tabs.
+/// </summary>
+public sealed class MorePage : SectionsPage
+{
+    static readonly (string Key, string Title, Type Page)[] Sections = new (string Key, string Title, Type Page)[]
+    {
+        ("mods", "Mods", typeof(ModsPage)),
+        ("cheats", "Cheats", typeof(CheatsPage)),
+        ("output", "Log", typeof(OutputPage)),
+    }.Where(s => s.Key != "cheats" || CheatsPage.Supported).ToArray();
+
+    public MorePage() : base("More", Sections) { }
 }
 
 /// <summary>
