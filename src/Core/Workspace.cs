@@ -30,6 +30,7 @@ public sealed class Workspace
     {
         _context = SynchronizationContext.Current;
         Settings = new LauncherSettings(Paths.ConfigFile);
+        Updater.Server = Settings.Str("releases_server");
         ResolvePort();
         Game.Exited += OnExited;
     }
@@ -182,4 +183,40 @@ public sealed class Workspace
     }
 
     private void Follow() { if (Settings != null) _ = Trophies; }
+
+    /// <summary>The release to offer, if any, from the last check.</summary>
+    public Updater.Release? Update { get; private set; }
+
+    /// <summary>The newest release of the channel at the last check; null also when none is published.</summary>
+    public Updater.Release? Latest { get; private set; }
+
+    public DateTime? CheckedAt { get; private set; }
+    public event Action? UpdateStateChanged;
+
+    /// <summary>
+    /// Looks for the newest release of the chosen channel. It is offered when it is newer than this
+    /// build, or, on the stable channel while running a beta, as the stable release to go back to.
+    /// </summary>
+    /// <param name="quiet">Nothing logged, not even a failure: the check at start.</param>
+    /// <param name="explicitCheck">false when the caller shows the outcome itself (the Settings page's
+    /// hint follows UpdateStateChanged): then only a release found and a failure are logged.</param>
+    public async Task CheckForUpdatesAsync(bool quiet = false, bool explicitCheck = true)
+    {
+        var beta = Updater.BetaChannel(Settings);
+        try
+        {
+            var latest = Latest = await Updater.LatestAsync(beta);
+            CheckedAt = DateTime.Now;
+            Update = latest != null && (latest.IsNewerThan(Updater.Current, Updater.CurrentBeta) || !beta && Updater.CurrentBeta > 0)
+                ? latest : null;
+            if (!quiet && Update != null) Log(Update.Name + " is available.", LogLevel.Good);
+            else if (!quiet && explicitCheck) Log("This launcher is up to date (" + Updater.CurrentLabel + ").");
+        }
+        // Started without waiting for it at start: nothing may escape.
+        catch (Exception e)
+        {
+            if (!quiet) Log("Could not check for updates: " + e.GetBaseException().Message, LogLevel.Warn);
+        }
+        Raise(() => UpdateStateChanged?.Invoke());
+    }
 }
