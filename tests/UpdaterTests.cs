@@ -23,7 +23,7 @@ public class UpdaterTests
             File.WriteAllText(Path.Combine(dir, "notes.md"), "Notes of " + tag);
             File.WriteAllText(Path.Combine(dir, Updater.LauncherAsset), "launcher");
             using var zip = ZipFile.Open(Path.Combine(dir, Updater.PackageAsset), ZipArchiveMode.Create);
-            foreach (var name in new[] { "version.txt", "run.py", "out/lib.dll", "bbport.ini", "user/default/save", "blocked.dll" })
+            foreach (var name in new[] { "version.txt", "run.py", "out/lib.dll", "bbport.ini", "user/default/save", "blocked.dll", "patches/Bloodborne.xml", "patches/own.xml" })
                 using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(tag);
         }
         var server = new ReleasesServer(folder);
@@ -96,6 +96,8 @@ public class UpdaterTests
         using var server = Serve(box, "v99.0.0");
         File.WriteAllText(Path.Combine(box.Port, "version.txt"), "v0.0.1");
         File.WriteAllText(Path.Combine(box.Port, "bbport.ini"), "mine");
+        Directory.CreateDirectory(Path.Combine(box.Port, "patches"));
+        foreach (var patch in new[] { "Bloodborne.xml", "own.xml" }) File.WriteAllText(Path.Combine(box.Port, "patches", patch), "mine");
         // A folder where the package has a file: that fails even as root.
         Directory.CreateDirectory(Path.Combine(box.Port, "blocked.dll"));
         Assert.True(Updater.EngineOutdated);
@@ -107,6 +109,9 @@ public class UpdaterTests
         Assert.Equal(1, progress.Value);
         Assert.Equal("v99.0.0", File.ReadAllText(Path.Combine(box.Port, "out", "lib.dll")));
         Assert.Equal("mine", File.ReadAllText(Path.Combine(box.Port, "bbport.ini")));
+        // The built-in patches come with every update; the player's own patch of the same name stays.
+        Assert.Equal("v99.0.0", File.ReadAllText(Path.Combine(box.Port, "patches", "Bloodborne.xml")));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(box.Port, "patches", "own.xml")));
         Assert.False(Directory.Exists(Path.Combine(box.Port, "user")));
         Assert.False(Updater.EngineOutdated);
         Assert.True(File.Exists(Path.Combine(box.Port, "run.py.old")));

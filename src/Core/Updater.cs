@@ -208,12 +208,15 @@ public static partial class Updater
     }
 
     /// <summary>What the player made in the engine folder stays as it is: saves and profiles (user), mods, logs, the
-    /// engine's settings and the mods page's lists. A package adds its patches but leaves a patch of the same name alone.</summary>
+    /// engine's settings and the mods page's lists. A package adds its patches but leaves a patch of the same name alone,
+    /// except the built-in Bloodborne.xml, which the Mods page says every update replaces.</summary>
     private static bool PlayersOwn(string rel, string path) =>
         rel.Split('/')[0].ToLowerInvariant() is "user" or "mods" or "logs" or "bbport.ini" or "mods.json" or "patches.json"
-        || rel.StartsWith("patches/", StringComparison.OrdinalIgnoreCase) && File.Exists(path);
+        || rel.StartsWith("patches/", StringComparison.OrdinalIgnoreCase)
+            && !rel.Equals("patches/Bloodborne.xml", StringComparison.OrdinalIgnoreCase) && File.Exists(path);
 
-    /// <summary>Deletes the .old files a replacement left: the launcher's beside it, the package's throughout the engine folder.</summary>
+    /// <summary>Deletes the .old files a replacement left: the launcher's beside it, the package's throughout the engine
+    /// folder (judged by the file each one was, so a replaced Bloodborne.xml goes and the player's own files stay).</summary>
     public static void CleanUp()
     {
         static void Delete(IEnumerable<string> files)
@@ -228,7 +231,7 @@ public static partial class Updater
             var dir = Paths.PortDir;
             if (Paths.IsPortDir(dir))
                 Delete(Directory.EnumerateFiles(dir, "*.old", SearchOption.AllDirectories)
-                    .Where(f => !PlayersOwn(Path.GetRelativePath(dir, f).Replace('\\', '/'), f)));
+                    .Where(f => !PlayersOwn(Path.GetRelativePath(dir, f[..^4]).Replace('\\', '/'), f[..^4])));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
