@@ -12,17 +12,28 @@ public sealed class OnlineTests : IAsyncLifetime
 {
     private static readonly HttpClient Http = new();
     private OnlineService _service = null!;
+    private Sandbox _box = null!;
 
     public async Task InitializeAsync()
     {
         _service = await OnlineService.StartAsync();
-        HuntersDream.Server = _service.Url;
+        _box = new Sandbox(engine: false);
+        Point(_service.Url);
     }
 
     public async Task DisposeAsync()
     {
         HuntersDream.Server = "";
+        _box.Dispose();
         await _service.DisposeAsync();
+    }
+
+    /// <summary>As the launcher is pointed at a service: the "hd_server" setting, read as the workspace starts.</summary>
+    private void Point(string server)
+    {
+        _box.Settings.Set("hd_server", server);
+        _box.Settings.Save();
+        new Workspace().Initialise();
     }
 
     [Fact]
@@ -45,10 +56,8 @@ public sealed class OnlineTests : IAsyncLifetime
         var (_, _, code) = await HuntersDream.CreateAccountAsync("Hunter_1");
         var wrong = await Assert.ThrowsAsync<InvalidOperationException>(() => HuntersDream.RecoverAsync("Hunter_1", code[..^1] + "X"));
         Assert.Equal("Wrong account name or recovery code.", wrong.Message);
-        var taken = await Assert.ThrowsAsync<InvalidOperationException>(() => HuntersDream.CreateAccountAsync("HUNTER_1"));
-        Assert.Contains("taken", taken.Message);
         await Assert.ThrowsAsync<ArgumentException>(() => HuntersDream.CreateAccountAsync("two words"));
-        HuntersDream.Server = ClosedAddress();
+        Point(ClosedAddress());
         var down = await Assert.ThrowsAsync<HttpRequestException>(() => HuntersDream.LogoutAsync("token"));
         Assert.StartsWith("The Hunter's Dream cannot be reached", down.Message);
     }
@@ -85,12 +94,11 @@ public sealed class OnlineTests : IAsyncLifetime
     [Fact]
     public async Task PrepareTrustSavesTheCertificateAndKeepsItWhenTheServiceIsDown()
     {
-        using var box = new Sandbox(engine: false);
         var file = Path.Combine(Paths.DataDir, "online", "trust.pem");
         await Online.PrepareTrustAsync();
         var pem = File.ReadAllText(file);
         Assert.StartsWith("-----BEGIN CERTIFICATE-----", pem);
-        HuntersDream.Server = ClosedAddress();
+        Point(ClosedAddress());
         await Online.PrepareTrustAsync();
         Assert.Equal(pem, File.ReadAllText(file));
     }

@@ -106,7 +106,7 @@ public sealed class GameRunner
 
         try
         {
-            var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
+            var p = new Process { StartInfo = psi };
             // The log is opened before the handlers are attached and the process started, so the
             // first output lines are already captured.
             OpenLog();
@@ -130,6 +130,9 @@ public sealed class GameRunner
             // _process is set only after Start succeeds, so a failed start leaves Running false.
             _process = p;
             StartedAt = DateTime.Now;
+            // Only now: a process that ends at once would otherwise clear _process before it is set.
+            // One that has already exited still raises Exited.
+            p.EnableRaisingEvents = true;
             return null;
         }
         catch (Exception e)

@@ -8,29 +8,42 @@ namespace BloodborneLauncher.Core;
 /// </summary>
 public sealed class IniFile
 {
-    private readonly List<string> _lines;
+    private List<string> _lines;
+    // What the launcher set since its last save: only these go over what the engine wrote meanwhile.
+    private readonly Dictionary<string, string> _set = [];
 
     public string Path { get; }
 
     public IniFile(string path)
     {
         Path = path;
-        _lines = File.Exists(path) ? [.. File.ReadAllLines(path)] : [];
+        _lines = Read();
     }
 
     public string Get(string key, string fallback = "") => Find(key) is { } i ? ValueOf(_lines[i]) : fallback;
 
     public void Set(string key, string value)
     {
-        var line = key + " = " + value;
-        if (Find(key) is { } i) _lines[i] = line;
-        else _lines.Add(line);
+        _set[key] = value;
+        Put(key, value);
     }
 
     public void Save()
     {
+        _lines = Read();
+        foreach (var (key, value) in _set) Put(key, value);
+        _set.Clear();
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
         File.WriteAllLines(Path, _lines);
+    }
+
+    private List<string> Read() => File.Exists(Path) ? [.. File.ReadAllLines(Path)] : [];
+
+    private void Put(string key, string value)
+    {
+        var line = key + " = " + value;
+        if (Find(key) is { } i) _lines[i] = line;
+        else _lines.Add(line);
     }
 
     private int? Find(string key)

@@ -68,7 +68,8 @@ public sealed class LauncherSettings
 
     public void Set(string key, string value) => _values[key] = value;
     public void Set(string key, bool value) => _values[key] = value;
-    public void Set(string key, int value) => _values[key] = value;
+    // Stored as long, the type Value reads a number back as.
+    public void Set(string key, int value) => _values[key] = (long)value;
 
     /// <summary>The Hunter's Dream access token, kept with the settings.</summary>
     public string HuntersDreamToken
@@ -80,10 +81,7 @@ public sealed class LauncherSettings
     public void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        // Written beside and moved over, so a crash mid-write never leaves half a file.
-        var temp = _path + ".tmp";
-        File.WriteAllText(temp, _values.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temp, _path, overwrite: true);
+        File.WriteAllText(_path, _values.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
     private object? Value(string key)

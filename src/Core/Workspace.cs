@@ -31,6 +31,7 @@ public sealed class Workspace
         _context = SynchronizationContext.Current;
         Settings = new LauncherSettings(Paths.ConfigFile);
         Updater.Server = Settings.Str("releases_server");
+        HuntersDream.Server = Settings.Str("hd_server");
         ResolvePort();
         Game.Exited += OnExited;
     }
@@ -80,6 +81,8 @@ public sealed class Workspace
     public string? StartGame()
     {
         _stopRequested = false;
+        // What was set just before Play (a switch, online_pool) is written first: the engine reads the files as it starts.
+        SaveNow();
         var error = Game.Start(Settings);
         if (error != null)
         {
@@ -109,8 +112,13 @@ public sealed class Workspace
         var session = new SessionStats(DateTime.Now - Game.StartedAt);
         var crashed = code != 0 && !_stopRequested;
         Log($"Game exited (code {code}) after {SessionStats.Duration(session.Length)}.", crashed ? LogLevel.Bad : LogLevel.Info);
-        Raise(() => GameStateChanged?.Invoke());
-        if (crashed) Raise(() => GameCrashed?.Invoke(code, session));
+        // The crash first, and in the same post: a --play launcher decides on the state change whether
+        // it crashed, and the state change must not run inside the crash prompt's modal loop.
+        Raise(() =>
+        {
+            if (crashed) GameCrashed?.Invoke(code, session);
+            GameStateChanged?.Invoke();
+        });
     }
 
     /// <summary>Runs <paramref name="a"/> on the thread that called Initialise, inline when there was none (tests).</summary>
