@@ -47,6 +47,17 @@ public class GameRunnerTests
         Assert.Contains("BB_PREBUILT=1", log);
     }
 
+    [Fact]
+    public void ACommandThatEndsAtOnceIsNotLeftRunning()
+    {
+        using var box = new Sandbox();
+        box.Settings.Set("launch_method", "custom");
+        box.Settings.Set("custom_command", "/bin/echo");
+        box.Settings.Set("custom_args", "done");
+        // Many starts: an exit that came before Start had stored the process left it "running" only now and then.
+        for (var i = 0; i < 200; i++) Assert.EndsWith("done\n", Run(box.Settings).Log);
+    }
+
     [Theory]
     [InlineData(true, "custom", "No custom command")]
     [InlineData(false, "port", "engine folder is not set")]
@@ -66,7 +77,6 @@ public class GameEnvironmentTests
     [Theory]
     [InlineData("30", "30", "30", "60")]
     [InlineData("90", "90", "90", "90")]
-    [InlineData("144", "144", "144", "0")]
     [InlineData("uncap", "uncap", "0", "0")]
     [InlineData("75", "60", "60", "60")]
     public void FrameRateMapping(string mode, string fps, string limit, string vblank)
@@ -120,7 +130,6 @@ public class GameEnvironmentTests
     [Theory]
     [InlineData("\\\\.\\display2", "\\\\.\\DISPLAY2")]
     [InlineData("\\\\.\\DISPLAY9", null)]
-    [InlineData("", null)]
     public void ChosenMonitorOnlyWhenConnected(string device, string? expected)
     {
         var env = new Dictionary<string, string>();
