@@ -11,6 +11,13 @@ public partial class App : Application
     {
         base.OnStartup(e);
         var ws = Workspace.Current;
+        // The click handlers are async void: what escapes them (a service offline, a busy clipboard)
+        // goes to the log, and the launcher carries on.
+        DispatcherUnhandledException += (_, args) =>
+        {
+            ws.Log(args.Exception.Message, LogLevel.Bad);
+            args.Handled = true;
+        };
         // The banner belongs on the game's screen, so unlocks seen while it is closed are not announced.
         ws.TrophyUnlocked += trophy =>
         {

@@ -35,7 +35,9 @@ public sealed class ProfilesPage : LauncherPage
         SetHint(_savesHint, root);
         var current = PlayerProfiles.Current(S);
         // The profile in use is listed even before the game has made its folder.
-        var names = (Directory.Exists(root) ? Directory.GetDirectories(root).Select(d => Path.GetFileName(d)) : [])
+        // The engine's shader cache (Settings › Clear shader cache) sits in the default saves folder: no profile.
+        var cache = Path.Combine(Paths.PortDir, "user", "cache");
+        var names = (Directory.Exists(root) ? Directory.GetDirectories(root).Where(d => d != cache).Select(d => Path.GetFileName(d)) : [])
             .Append(current).Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase);
         _list.Children.Clear();
         foreach (var name in names)
