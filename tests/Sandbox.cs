@@ -16,8 +16,10 @@ public sealed class Sandbox : IDisposable
 
     public Sandbox(bool engine = true)
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Root, "config"));
+        // Made here: for a folder that does not exist .NET gives "" as the app-data folder.
+        var config = Directory.CreateDirectory(Path.Combine(Root, "config")).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        Environment.SetEnvironmentVariable("APPDATA", config);
         if (engine) Copy(Path.Combine(Repo, "stubs", "engine"), Port);
         Paths.PortDir = engine ? Port : "";
         Settings = new LauncherSettings(Paths.ConfigFile);
