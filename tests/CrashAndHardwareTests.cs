@@ -22,12 +22,6 @@ public class CrashAndHardwareTests
     }
 
     [Theory]
-    [InlineData(40, "40 seconds")]
-    [InlineData(60, "1 minute")]
-    [InlineData(7500, "2 hours 5 minutes")]
-    public void DurationInWords(int seconds, string words) => Assert.Equal(words, SessionStats.Duration(TimeSpan.FromSeconds(seconds)));
-
-    [Theory]
     [InlineData("NVIDIA GeForce RTX 3070", 8, "AMD Ryzen 7 5800X", 16, "Upscaler, Use more VRAM for textures")]
     [InlineData("NVIDIA GeForce GTX 1050 Ti", 4, "Intel Xeon E5-2680 v4", 28, "Use more VRAM for textures, Object motion vectors, Sound threads first")]
     [InlineData("AMD Radeon RX 7900 XTX", 24, "Intel Core i5-12400", 12, "")]

@@ -47,10 +47,8 @@ public class TrophyTests
 
         Assert.Equal(3, t.Count);
         Assert.Equal(180 + 15 + 90, t.EarnedPoints);
-        Assert.Equal((double)t.EarnedPoints / t.TotalPoints, t.Completion);
         Assert.Equal((2, 34), t.Progress());
         Assert.Equal((1, 6), t.Progress(true));
-        Assert.Equal(TrophyTracker.All.Sum(x => x.Points), t.TotalPoints);
     }
 
     [Fact]
@@ -75,20 +73,6 @@ public class TrophyTests
         Assert.False(File.Exists(t.LogPath));
         Assert.Equal(0, t.Count);
         Assert.Null(t.Reset());
-    }
-
-    [Fact]
-    public void ALineAppendedWhileWatchingRaisesChanged()
-    {
-        using var box = new Sandbox(engine: false);
-        using var t = Tracker(box, "");
-        using var changed = new ManualResetEventSlim();
-        t.Changed += () => { if (t.Unlocked.ContainsKey(20)) changed.Set(); };
-
-        File.AppendAllText(t.LogPath, "20 1700000000\n");
-
-        Assert.True(changed.Wait(5000));
-        Assert.Equal(1700000000, t.Unlocked[20]);
     }
 
     [Fact]

@@ -103,7 +103,6 @@ public static class Choices
     public static readonly Effect[] Effects =
     [
         new("skip_intro", "Skip intro", "Straight to the title screen, without the logos"),
-        new("no_chromatic_aberration", "No chromatic aberration", "Removes the colour fringes at the edges of the picture"),
         new("debug_camera", "Debug camera", "A free camera, for screenshots"),
         new("debug_menu", "Debug menu", "The game's own development menu"),
     ];

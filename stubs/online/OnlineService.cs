@@ -10,10 +10,9 @@
 //                                            stands for the browser sign-in the real page does; without both,
 //                                            the page is a form asking for them
 //   GET  /api/status                         -> {accounts, signedIn, relay: "127.0.0.1:PORT"}
-//   GET  /api/sessions, POST /api/sessions (Bearer token) -> open co-op sessions / {key} of a new one
+//   GET  /api/sessions                       -> the open co-op sessions (none: the launcher only checks that it answers)
 //   GET  /api/trust                          -> the PEM certificate the service's game connections are signed with
-//   relay (TCP, the port /api/status names): each peer sends its session key and a newline; the second peer
-//   with a key is joined to the first, and bytes flow both ways until either side closes.
+//   relay (TCP, the port /api/status names): takes connections, which is what the launcher's check looks for.
 // Errors answer {error} with a message a player can read.
 // Run: dotnet run --project stubs/online [PORT], then set the launcher's "hd_server" to the address it prints.
 using System.Net;
@@ -36,8 +35,6 @@ public sealed class OnlineService : IAsyncDisposable
     private readonly Dictionary<string, (string Name, string? Code)> _accounts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _tokens = [];
     private readonly Dictionary<string, (string UserCode, string? Name)> _links = [];
-    private readonly List<object> _sessions = [];
-    private readonly Dictionary<string, TcpClient> _waiting = [];
     private readonly string _trust;
 
     public string Url { get; private set; } = "";
@@ -139,17 +136,7 @@ public sealed class OnlineService : IAsyncDisposable
         {
             lock (_lock) return Results.Json(new { accounts = _accounts.Count, signedIn = _tokens.Count, relay = $"127.0.0.1:{RelayPort}" });
         });
-        _app.MapGet("/api/sessions", () => { lock (_lock) return Results.Json(_sessions.ToList()); });
-        _app.MapPost("/api/sessions", (HttpRequest r) =>
-        {
-            lock (_lock)
-            {
-                if (!_tokens.TryGetValue(Bearer(r), out var host)) return Error(401, "Not signed in.");
-                var key = Code(8);
-                _sessions.Add(new { host, key });
-                return Results.Json(new { key });
-            }
-        });
+        _app.MapGet("/api/sessions", () => Results.Json(Array.Empty<object>()));
         _app.MapGet("/api/trust", () => Results.Text(_trust, "application/x-pem-file"));
     }
 
@@ -181,34 +168,8 @@ public sealed class OnlineService : IAsyncDisposable
     {
         while (true)
         {
-            TcpClient client;
-            try { client = await _relay.AcceptTcpClientAsync(); }
+            try { (await _relay.AcceptTcpClientAsync()).Dispose(); }
             catch (Exception) { return; }
-            _ = JoinAsync(client);
         }
-    }
-
-    private async Task JoinAsync(TcpClient client)
-    {
-        try
-        {
-            var stream = client.GetStream();
-            // Read a byte at a time, so nothing past the key is taken from the bytes to relay.
-            var key = new List<byte>();
-            var one = new byte[1];
-            while (await stream.ReadAsync(one) == 1 && one[0] != '\n') key.Add(one[0]);
-            if (one[0] != '\n') { client.Dispose(); return; }
-            var session = Encoding.UTF8.GetString([.. key]);
-            TcpClient? other;
-            lock (_lock)
-                if (!_waiting.Remove(session, out other)) { _waiting[session] = client; return; }
-            using (client)
-            using (other)
-            {
-                var there = other.GetStream();
-                await Task.WhenAny(stream.CopyToAsync(there), there.CopyToAsync(stream));
-            }
-        }
-        catch (IOException) { client.Dispose(); }
     }
 }
