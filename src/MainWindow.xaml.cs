@@ -695,6 +695,7 @@ public partial class MainWindow : FluentWindow
                 "bb-probe.exe from an earlier start is still running and holds the game's memory, so a new start would fail. Close it and start?",
                 "Cancel", "Close it and start") <= 0)
             {
+                foreach (var p in stale) p.Dispose();
                 return;
             }
             foreach (var p in stale)

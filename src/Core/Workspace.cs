@@ -206,8 +206,9 @@ public sealed class Workspace
     /// build, or, on the stable channel while running a beta, as the stable release to go back to.
     /// </summary>
     /// <param name="quiet">Nothing logged, not even a failure: the check at start.</param>
-    /// <param name="explicitCheck">false when the caller shows the outcome itself (the Settings page's
-    /// hint follows UpdateStateChanged): then only a release found and a failure are logged.</param>
+    /// <param name="explicitCheck">false for a check the user did not ask for (after a channel
+    /// switch; the Settings page's hint follows UpdateStateChanged): then only a release found and a
+    /// failure are logged.</param>
     public async Task CheckForUpdatesAsync(bool quiet = false, bool explicitCheck = true)
     {
         var beta = Updater.BetaChannel(Settings);

@@ -370,9 +370,10 @@ public sealed class OnlinePage : LauncherPage
         // Already connected: sign out.
         if (S.HuntersDreamToken is { Length: > 0 } connected)
         {
-            // If the logout call throws, the token and name stay stored, and the account remains
-            // connected.
-            await HuntersDream.LogoutAsync(connected);
+            // An unreachable service or a refused logout still signs out here: the user asked to
+            // disconnect, and the failure goes to the log.
+            try { await HuntersDream.LogoutAsync(connected); }
+            catch (Exception e) { Ws.Log("The Hunter's Dream: the logout was not confirmed: " + e.Message, LogLevel.Warn); }
             S.HuntersDreamToken = "";
             S.Set("hd_name", "");
             Ini.Set("online_pool", "");

@@ -260,7 +260,7 @@ public sealed class SettingsPage : LauncherPage
             Wpf.Ui.Controls.ControlAppearance.Primary);
         Add(Card(Wpf.Ui.Controls.SymbolRegular.ArrowDownload24, "Launcher updates", "", Row(
             SmallButton("Check now", Wpf.Ui.Controls.SymbolRegular.ArrowSync24,
-                async (_, _) => await Ws.CheckForUpdatesAsync(explicitCheck: false)),
+                async (_, _) => await Ws.CheckForUpdatesAsync()),
             _updateNow,
             IconButton(Wpf.Ui.Controls.SymbolRegular.Open24, "Open the releases page", (_, _) =>
                 Process.Start(new ProcessStartInfo(Updater.ReleasesPage) { UseShellExecute = true }))), out _updateHint));
