@@ -46,8 +46,8 @@ public partial class MainWindow : FluentWindow
         int li = Array.IndexOf(args, "--layout");
         // A --layout argument overrides the saved ui_layout. Only "classic" picks the sidebar, and
         // any other value picks the tab strip.
-        string? dbg = li >= 0 && li + 1 < args.Length ? args[li + 1] : ws.Settings.Str("ui_layout");
-        SettingRow.Classic = dbg == "classic";
+        string? layout = li >= 0 && li + 1 < args.Length ? args[li + 1] : ws.Settings.Str("ui_layout");
+        SettingRow.Classic = layout == "classic";
         int ti = Array.IndexOf(args, "--test-prompt");
         if (ti >= 0 && ti + 1 < args.Length)
         {
@@ -105,11 +105,11 @@ public partial class MainWindow : FluentWindow
             await Task.Yield();          // first run asks on top of a window that is actually on screen
             (SettingRow.Classic ? ClassicPlay : PlayItem).IsChecked = true;
             UpdatePlayButton();
-            if (System.Linq.Enumerable.Contains(Environment.GetCommandLineArgs(), "--test-trophy"))
+            if (args.Contains("--test-trophy"))
             {
                 TrophyToast.Announce(TrophyTracker.ById[14]);
             }
-            if (Prompt.SnapshotPath != null && Environment.GetCommandLineArgs().Contains("--test-import"))
+            if (Prompt.SnapshotPath != null && args.Contains("--test-import"))
             {
                 Dispatcher.BeginInvoke((Func<string[]?>)(() => Prompt.Ask("Import settings", "Paste the code someone shared (it starts with BBPC1:).",
                     new Prompt.Field("Code", SharedSettings.ToCode(SharedSettings.Take(ws.Ini, ws.Settings)), "", multiline: true))), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -629,8 +629,8 @@ public partial class MainWindow : FluentWindow
                 Match? own = res.Select(p => Regex.Match(p.Name, @"(\d{3,5})x(\d{3,5})")).FirstOrDefault(m => m.Success);
                 if (own != null)
                 {
-                    int pw = int.Parse(own.Groups[1].Value), phh = int.Parse(own.Groups[2].Value);
-                    if (pw != 1920 || phh != 1080)
+                    int pw = int.Parse(own.Groups[1].Value), ph = int.Parse(own.Groups[2].Value);
+                    if (pw != 1920 || ph != 1080)
                     {
                         string names = string.Join(", ", res.Select(p => "\"" + p.Name + "\""));
                         // The answer is remembered against the exact list of patch names. Turning
@@ -638,19 +638,19 @@ public partial class MainWindow : FluentWindow
                         // differ, so the question is asked again.
                         if (s.Str("resolution_patch_native") != names)
                         {
-                            int rc2 = Prompt.Choose($"Use {pw} × {phh} as the output resolution?", names + $" makes the game draw at " + $"{pw} × {phh} by itself, so the upscaler preset can't lower "
+                            int rc2 = Prompt.Choose($"Use {pw} × {ph} as the output resolution?", names + $" makes the game draw at {pw} × {ph} by itself, so the upscaler preset can't lower "
                                 + "the render resolution (the upscaler runs as DLAA / native AA).\n\n"
-                                + $"Setting the output resolution to {pw} × {phh} instead gives the same picture and shape, "
+                                + $"Setting the output resolution to {pw} × {ph} instead gives the same picture and shape, "
                                 + "and the presets (Quality, Balanced, Performance) work. The patch is then left out while that output is set.",
-                                "Cancel", $"Use {pw} × {phh}", "Keep the patch");
+                                "Cancel", $"Use {pw} × {ph}", "Keep the patch");
                             if (rc2 <= 0) { return; }
                             if (rc2 == 1)
                             {
-                                ini.Set("output_res", $"{pw}x{phh}");
+                                ini.Set("output_res", $"{pw}x{ph}");
                                 ini.Save();
-                                (ow, oh) = (pw, phh);
+                                (ow, oh) = (pw, ph);
                                 GameEnvironment.ResolutionPatchChoice = "skip";
-                                ws.Log($"Output resolution {pw} × {phh}; {names} left out (presets work).", LogLevel.Step);
+                                ws.Log($"Output resolution {pw} × {ph}; {names} left out (presets work).", LogLevel.Step);
                             }
                             else
                             {

@@ -48,7 +48,7 @@ public sealed class GameRunner
     public string? Start(LauncherSettings s)
     {
         if (Running) return "The game is already running.";
-        // SdlPad is stopped before launch, presumably so the launcher and the game do not read the
+        // SdlPad is stopped before launch, so the launcher and the game do not read the
         // same controller at once.
         SdlPad.Stop();
 

@@ -538,12 +538,12 @@ public sealed class SettingsPage : LauncherPage
     private void ImportSettingsCode()
     {
         string clip = Clipboard.ContainsText() ? Clipboard.GetText() : "";
-        var dlg = Prompt.Ask("Import settings", "Paste the code someone shared (it starts with BBPC1:).", new[] {
+        var values = Prompt.Ask("Import settings", "Paste the code someone shared (it starts with BBPC1:).", new[] {
             new Prompt.Field("Code", clip.Contains("BBPC1:", StringComparison.OrdinalIgnoreCase) ? clip.Trim() : "", "BBPC1:…", true),
         });
         // A cancelled dialog or a blank code ends the import without a message.
-        if (dlg is null || dlg[0].Trim().Length == 0) return;
-        OfferSettings(dlg[0]);
+        if (values is null || values[0].Trim().Length == 0) return;
+        OfferSettings(values[0]);
     }
 
     private void ImportSettingsFile()
@@ -695,10 +695,10 @@ public sealed class SettingsPage : LauncherPage
             return "Version " + v?.ToString(3) + ". The sources (launcher/windows) are not next to this copy, so it cannot rebuild itself.";
 
         var stamp = BloodborneLauncher.Build.SourceStamp.Read(BloodborneLauncher.Build.SourceStamp.AppDirOf(root));
-        string labeled = BloodborneLauncher.Build.SourceStamp.Compute(root, "BloodborneLauncher");
+        string current = BloodborneLauncher.Build.SourceStamp.Compute(root, "BloodborneLauncher");
         // The build is current when the stamp stored at build time matches a hash computed from
         // the sources now.
-        string state = stamp.Launcher == labeled ? "Up to date with the sources"
+        string state = stamp.Launcher == current ? "Up to date with the sources"
                                           : "The sources changed since this build: rebuild to pick the changes up";
         // A default timestamp means no build time was recorded, so that part is left out.
         string built = stamp.Built != default ? $" · built {stamp.Built.ToLocalTime():yyyy-MM-dd HH:mm}" : "";

@@ -34,7 +34,7 @@ public sealed class TrophiesPage : LauncherPage
         _support = new InfoBar { IsClosable = false, Severity = InfoBarSeverity.Warning, Margin = new Thickness(0, 14, 0, 0) };
         Body.Children.Add(_support);
 
-        var compute = new Card { Margin = new Thickness(0, 18, 0, 0) };
+        var completion = new Card { Margin = new Thickness(0, 18, 0, 0) };
         var body = new StackPanel();
 
         var top = new Grid();
@@ -67,8 +67,8 @@ public sealed class TrophiesPage : LauncherPage
         body.Children.Add(parts);
         body.Children.Add(_grades);
 
-        compute.Content = body;
-        Body.Children.Add(compute);
+        completion.Content = body;
+        Body.Children.Add(completion);
 
         // The list, with a filter.
         var header = new Grid { Margin = new Thickness(2, 24, 0, 8) };
@@ -193,14 +193,14 @@ public sealed class TrophiesPage : LauncherPage
         // A build that does not report trophies at all (its bb-probe.exe
         // swallows the runtime's notifications) cannot be tracked, so that
         // is the one case worth a warning; otherwise the log is trusted.
-        string user = Path.Combine(Paths.BinariesDir, "bb-probe.exe");
+        string probe = Path.Combine(Paths.BinariesDir, "bb-probe.exe");
         // The probe check runs only when the file is present. A missing probe counts as not
         // reporting.
-        bool reports = File.Exists(user) && TrophyTracker.RuntimeReportsTrophies(user);
-        bool active  = File.Exists(Ws.Trophies.LogPath);
+        bool reports = File.Exists(probe) && TrophyTracker.RuntimeReportsTrophies(probe);
+        bool logged  = File.Exists(Ws.Trophies.LogPath);
         // The warning opens only when the probe does not report trophies and no log exists yet. An
         // existing log counts as proof that this build reports trophies.
-        _support.IsOpen = !reports && !active;
+        _support.IsOpen = !reports && !logged;
         _support.Title = "This build of the game does not report trophies";
         _support.Message = "Its bb-probe.exe accepts unlocks silently, so nothing can be tracked. " +
                            "A build with trophy hooks (for example the Windows release of " +
