@@ -30,8 +30,7 @@ public static class GameEnvironment
             return Paths.Expand(set);
 
         // An empty setting means: look for the addon folder inside or beside the game's folder.
-        var found = FoundDlc(GameDir(s));
-        return found ?? "";
+        return FoundDlc(GameDir(s)) ?? "";
     }
 
     /// <summary>The addon folder sitting inside or beside <paramref name="game"/>, if there is one.</summary>

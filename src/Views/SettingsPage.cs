@@ -88,8 +88,7 @@ public sealed class SettingsPage : LauncherPage
         };
         void Swatch()
         {
-            var b = LauncherTheme.ParseColour(colour.Text);
-            swatch.Background = b is { } c ? new SolidColorBrush(c) : System.Windows.Media.Brushes.Transparent;
+            swatch.Background = LauncherTheme.ParseColour(colour.Text) is { } c ? new SolidColorBrush(c) : System.Windows.Media.Brushes.Transparent;
         }
         Swatch();
         colour.TextChanged += (_, _) =>
@@ -220,9 +219,8 @@ public sealed class SettingsPage : LauncherPage
 
         // The folders
         Group("Files");
-        var configFile = Card(Wpf.Ui.Controls.SymbolRegular.TextEditStyle24, "Launcher settings", Paths.ConfigFile, IconButton(Wpf.Ui.Controls.SymbolRegular.Open24,
-                "Open in Explorer", (_, _) => Paths.OpenFolder(Paths.ConfigDir)), out _);
-        Add(configFile);
+        Add(Card(Wpf.Ui.Controls.SymbolRegular.TextEditStyle24, "Launcher settings", Paths.ConfigFile, IconButton(Wpf.Ui.Controls.SymbolRegular.Open24,
+                "Open in Explorer", (_, _) => Paths.OpenFolder(Paths.ConfigDir)), out _));
         Add(Card(Wpf.Ui.Controls.SymbolRegular.TextEditStyle24, "Port settings (bbport.ini)", Paths.IniPath, IconButton(Wpf.Ui.Controls.SymbolRegular.Open24,
                 "Open in Explorer", (_, _) => Paths.OpenFolder(Path.GetDirectoryName(Paths.IniPath))), out _));
         Add(Card(Wpf.Ui.Controls.SymbolRegular.DatabaseSettings24, "Shader cache",
@@ -727,10 +725,7 @@ public sealed class SettingsPage : LauncherPage
         // The builder is told this process id to wait on, so it replaces the launcher's files only
         // after this copy has exited.
         string args = $"--wait-pid {Environment.ProcessId}" + (force ? " --force" : "");
-        var psi = new ProcessStartInfo(
-            builder, args)
-        { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(builder) };
-        Process.Start(psi);
+        Process.Start(new ProcessStartInfo(builder, args) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(builder) });
         WpfApp.Current.Shutdown();
     }
 }
